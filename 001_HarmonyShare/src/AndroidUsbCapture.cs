@@ -1,0 +1,3 @@
+namespace Harmony.Share;
+
+internal sealed record AndroidUsbCapture(long WindowHandle, uint ProcessId, string Serial, string Label, int Width, int Height);

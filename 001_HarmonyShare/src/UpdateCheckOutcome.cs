@@ -1,0 +1,17 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json.Serialization;
+using System.Windows;
+
+namespace Harmony.Share;
+
+/// <summary>Outcome of a bundle-update check.</summary>
+public enum UpdateCheckOutcome {
+    /// <summary>The check failed.</summary>
+    Failed,
+    /// <summary>No newer release; the installed bundle is already current.</summary>
+    UpToDate,
+    /// <summary>A newer release is available.</summary>
+    Available
+}
