@@ -12,7 +12,7 @@ public sealed record ShareSettings(
     string Hotkey = "Ctrl+Alt+H",
     bool LaunchAtStartup = true,
     bool SilentDownload = true,
-    string UpdateChannel = StableChannel,
+    string UpdateChannel = ShareSettings.StableChannel,
     bool Prefer60Fps = false,
     string PublicHotkey = "Ctrl+Alt+J",
     bool AutoAcceptJoinRequests = false,

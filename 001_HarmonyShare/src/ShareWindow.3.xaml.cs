@@ -54,7 +54,8 @@ public partial class ShareWindow : Window
 
     private async Task<bool> TryStartNativePublisher(NativeCaptureRequest request, bool autoSend, bool reportFailure = true)
     {
-        var publisher = NativeGStreamerPublisher.TryCreate(request, () => Dispatcher.InvokeAsync(() => RaiseCaptureFailure(request, true)));
+        NativeGStreamerPublisher? publisher = null;
+        publisher = NativeGStreamerPublisher.TryCreate(request, () => OnNativePublisherExited(publisher!, request));
         if (publisher is null)
         {
             NativeGStreamerPublisher.LogDiagnostic("TryStartNativePublisher: TryCreate returned null.");
@@ -151,26 +152,6 @@ public partial class ShareWindow : Window
         await game.StopAsync();
         NativeGStreamerPublisher.LogDiagnostic("OBS game publisher failed; retrying with Windows Graphics Capture.");
         return (false, game.HdrDisplay);
-    }
-
-    private async Task FallBackFromSourceMatchedCapture(NativeCaptureRequest request, NativeGStreamerPublisher expected)
-    {
-        if (sourceMatchedFallbackInProgress || !ReferenceEquals(nativeCapturePublisher, expected) || request.HdrWindow)
-            return;
-        sourceMatchedFallbackInProgress = true;
-        var epoch = captureEpoch;
-        try
-        {
-            NativeGStreamerPublisher.LogDiagnostic("Source-matched publisher ended; switching this stream to Windows Graphics Capture.");
-            await StopNativeCapture();
-            if (captureEpoch != epoch) return;
-            if (!await TryStartNativePublisher(request with { SourceMatched = false }, autoSend: false, reportFailure: false))
-                SendCommand("capture-ended", new { sessionId = request.SessionId });
-        }
-        finally
-        {
-            sourceMatchedFallbackInProgress = false;
-        }
     }
 
     private async Task FallBackFromObsGameCapture(NativeCaptureRequest request)
@@ -547,7 +528,7 @@ public partial class ShareWindow : Window
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty(property, out var value) && value.TryGetInt64(out var result) ? result : 0;
     private static double ReadDouble(JsonElement element, string property, double fallback = 0) =>
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty(property, out var value) && value.TryGetDouble(out var result) ? result : fallback;
-    private static bool ReadBool(JsonElement element, string property, bool fallback) =>
+    private static bool ReadBool(JsonElement element, string property, bool fallback = false) =>
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty(property, out var value)
             ? value.ValueKind switch
             {
@@ -640,7 +621,5 @@ public partial class ShareWindow : Window
             return;
         trayMenu.Close();
     }
-
-    private sealed partial record GlassRegion(int Left, int Top, int Width, int Height);
 
 }

@@ -31,7 +31,7 @@ public partial class ShareWindow
                     CompleteBrowserBootstrap();
                     trayIcon.Text = "Harmony Share";
                     SendSettings();
-                    CheckHarmony2Update(background: true);
+                    CheckHarmony2Update();
                     if (glassActive)
                     {
                         SendCommand("glass-state", new { enabled = true });
@@ -87,7 +87,7 @@ public partial class ShareWindow
                     var fileName = ReadString(root, "name", "Harmony file");
                     var suggestedName = ReadString(root, "suggestedName");
                     var pickFolder = ReadString(root, "pick") == "folder";
-                    Action saveFile = () => _ = SaveTransferredFileAsync(fileId, fileName, suggestedName, pickFolder);
+                    Action saveFile = () => SaveFromToast(fileId, fileName, suggestedName, pickFolder);
                     var fileTitle = ReadString(root, "title", $"{ReadString(root, "uploader", "Someone")} sent a file");
                     ShowToast(fileTitle, fileName, "Save…", saveFile);
                     fileToastId = fileId;
@@ -106,7 +106,7 @@ public partial class ShareWindow
                         SendCommand("file-save-target", new { id = saveRequestId, status = "error", message = "Sign in to Harmony before saving this file." });
                         break;
                     }
-                    Dispatcher.BeginInvoke(new Action(() => ChooseFileSaveTarget(saveRequestId, saveRequestName)));
+                    Dispatcher.BeginInvoke(new Action(() => PickSaveTarget(saveRequestId, saveRequestName)));
                     break;
                 case "file-save-target-finished":
                     CompletePickedSave(ReadString(root, "id"), ReadBool(root, "ok"));
@@ -179,7 +179,7 @@ public partial class ShareWindow
                     break;
                 case "settings-opening":
                     BeginSettingsTransition();
-                    CheckHarmony2Update(background: false);
+                    CheckHarmony2Update(force: true);
                     break;
                 case "panel-size":
                     ResizeForPanel(root);
@@ -231,7 +231,7 @@ public partial class ShareWindow
                         _ = RunCaptureCommand(StartBrowserWindowCapture(root.Clone()), "capture-browser-window");
                         break;
                     case "capture-entire-screen":
-                        _ = RunCaptureCommand(StartEntireScreenCapture(root.Clone()), "capture-entire-screen");
+                        _ = RunCaptureCommand(StartNativeScreenPublisherAsync(root.Clone()), "capture-entire-screen");
                         break;
                     case "capture-android-usb":
                         _ = RunCaptureCommand(StartAndroidUsbCapture(root.Clone()), "capture-android-usb");

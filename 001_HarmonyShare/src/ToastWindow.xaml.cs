@@ -42,7 +42,7 @@ public partial class ToastWindow : Window
             Left = area.Right - Width - 14;
             Top = area.Bottom - Height - 14;
             dismissTimer.Start();
-            Motion.Enter(ToastSurface, new Point(1, 1), distance: 14);
+            Motion.Enter(ToastSurface, new Point(1, 1), rise: 14);
         };
         Motion.ExitOnClose(this, ToastSurface);
 

@@ -34,7 +34,7 @@ public partial class TransferToastWindow : Window
             var area = SystemParameters.WorkArea;
             Left = area.Right - Width - 14;
             Top = area.Bottom - Height - 14;
-            Motion.Enter(ToastSurface, new Point(1, 1), distance: 14);
+            Motion.Enter(ToastSurface, new Point(1, 1), rise: 14);
         };
         Motion.ExitOnClose(this, ToastSurface);
         finishTimer.Tick += (_, _) => Close();
