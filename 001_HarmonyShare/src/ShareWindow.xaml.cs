@@ -69,7 +69,7 @@ public partial class ShareWindow
                 case "share-toast":
                     var sessionId = ReadString(root, "sessionId");
                     var phoneShare = ReadBool(root, "phone");
-                    Action openShare = phoneShare ? () => StartSessionAsync(sessionId, true, false) : () => { Show(); SendCommand("open-session", new { sessionId }); };
+                    Action openShare = phoneShare ? () => OpenShareViewer(sessionId) : () => { Show(); SendCommand("open-session", new { sessionId }); };
                     ShowToast(phoneShare ? "Your phone started sharing" : $"{ReadString(root, "owner", "Someone")} is sharing", ReadString(root, "message", phoneShare ? "Phone screen is live." : "Screen share"), phoneShare ? "Connect" : "View", openShare);
                     break;
                 case "auth-state":
