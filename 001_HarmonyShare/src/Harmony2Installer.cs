@@ -333,6 +333,8 @@ public sealed partial class Harmony2Installer
         catch (Exception ex) { NativeGStreamerPublisher.LogDiagnostic($"Harmony 2 shortcut: {ex.Message}"); }
     }
 
+    private static bool Verify(UpdateManifest manifest) => UpdateService.VerifyManifest(manifest, Channel);
+
     private static void Launch()
     {
         var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(InstallRoot, Executable))

@@ -214,17 +214,25 @@ public sealed partial class UpdateService(Uri serverUri, Func<bool> isBusy)
         return psi;
     }
 
+    internal static bool VerifyManifest(UpdateManifest manifest, string channel) => manifest.Channel == channel &&
+        VerifySignature($"{manifest.Version}\n{manifest.Url}\n{manifest.Sha256.ToLowerInvariant()}\n{manifest.MinimumVersion}\n{(manifest.Required ? "true" : "false")}\n{channel}", manifest.Signature);
+
     private static bool VerifyPatch(UpdatePatch patch, string channel)
+    {
+        if (!patch.Url.EndsWith(".hspatch", StringComparison.OrdinalIgnoreCase) || !patch.Url.StartsWith("/api/share-updates/" + channel + "/", StringComparison.Ordinal)) return false;
+        var message = $"{patch.FromVersion}\n{patch.ToVersion}\n{patch.Url}\n{patch.Sha256.ToLowerInvariant()}\n{channel}";
+        return VerifySignature(message, patch.Signature);
+    }
+
+    private static bool VerifySignature(string message, string signature)
     {
         try
         {
-            if (!patch.Url.EndsWith(".hspatch", StringComparison.OrdinalIgnoreCase) || !patch.Url.StartsWith("/api/share-updates/" + channel + "/", StringComparison.Ordinal)) return false;
             var publicKey = Path.Combine(AppContext.BaseDirectory, "Assets", "update-public-key.pem");
             if (!File.Exists(publicKey)) return false;
             using var rsa = RSA.Create();
             rsa.ImportFromPem(File.ReadAllText(publicKey));
-            var message = $"{patch.FromVersion}\n{patch.ToVersion}\n{patch.Url}\n{patch.Sha256.ToLowerInvariant()}\n{channel}";
-            return rsa.VerifyData(Encoding.UTF8.GetBytes(message), Convert.FromBase64String(patch.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
+            return rsa.VerifyData(Encoding.UTF8.GetBytes(message), Convert.FromBase64String(signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException) { return false; }
     }
