@@ -31,10 +31,10 @@ public sealed class InstallerTests : IDisposable
         Directory.GetFiles(home, "installer.log", SearchOption.AllDirectories).Select(File.ReadAllText).SingleOrDefault() ?? "";
 
     [Fact]
-    public void VerifyFailsWhileThePayloadIsMissingOrIncomplete()
+    public void VerifyRefusesTheBuiltPayloadWithoutTheBundledRuntimes()
     {
         Assert.Equal(2, Run("/verify", "/silent"));
-        Assert.Contains("payload", InstallerLog());
+        Assert.Contains("The embedded Harmony Share payload is incomplete.", InstallerLog());
     }
 
     [Fact]
