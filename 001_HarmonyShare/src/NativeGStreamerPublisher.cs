@@ -124,13 +124,7 @@ internal sealed class NativeGStreamerPublisher
     internal static string[] BuildPipeline(NativeCaptureRequest request, string encoder)
     {
         var fps = request.FrameRate > 0 ? request.FrameRate : 30;
-        var baseKbps = request.Quality.ToLowerInvariant() switch
-        {
-            "clarity" => 18_000,
-            "smooth" or "adaptive" => 12_000,
-            _ => 8_000,
-        };
-        var kbps = Math.Clamp((int)Math.Round(baseKbps * (fps >= 120 ? 2d : 1d) * (100 + Math.Clamp(request.BitrateOffset, -50, 50)) / 100d), 4000, 32000);
+        var kbps = ObsGameCaptureProcess.Bitrate(request, fps);
         string video;
         if (request.GameRtpPort != 0)
         {

@@ -69,16 +69,7 @@ sealed class ObsGameCaptureProcess
         var width = Math.Max(160, (int)Math.Round(request.SourceWidth * scale / 2) * 2);
         var height = Math.Max(90, (int)Math.Round(request.SourceHeight * scale / 2) * 2);
         var fps = request.FrameRate is 15 or 30 or 60 or 120 ? request.FrameRate : 30;
-        var baseKbps = request.Quality.ToLowerInvariant() switch
-        {
-            "clarity" => 18_000,
-            "smooth" or "adaptive" => 12_000,
-            _ => 8_000,
-        };
-        // At 120 fps the bitrate is doubled, then the requested offset is applied.
-        var captureRate = fps == 120 ? 2d : 1d;
-        var kbps = Math.Clamp((int)Math.Round(baseKbps * captureRate * (100 + Math.Clamp(request.BitrateOffset, -50, 50)) / 100d),
-            4000, 32000);
+        var kbps = Bitrate(request, fps);
 
         var startInfo = new ProcessStartInfo(executable)
         {
@@ -182,6 +173,21 @@ sealed class ObsGameCaptureProcess
         }
         catch { /* shutdown may close the child between the check and kill */ }
         current.Dispose();
+    }
+
+    // Kbps for the request's quality, shared with the GStreamer publisher.
+    internal static int Bitrate(NativeCaptureRequest request, int fps)
+    {
+        var baseKbps = request.Quality.ToLowerInvariant() switch
+        {
+            "clarity" => 18_000,
+            "smooth" or "adaptive" => 12_000,
+            _ => 8_000,
+        };
+        // At 120 fps the bitrate is doubled, then the requested offset is applied.
+        var captureRate = fps >= 120 ? 2d : 1d;
+        return Math.Clamp((int)Math.Round(baseKbps * captureRate * (100 + Math.Clamp(request.BitrateOffset, -50, 50)) / 100d),
+            4000, 32000);
     }
 
     void ReportUnexpectedEnd()
