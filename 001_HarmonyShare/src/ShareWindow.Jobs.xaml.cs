@@ -27,13 +27,26 @@ public partial class ShareWindow
 
     private async void DownloadAndInstall()
     {
+        var channelSwitch = false;
         try
         {
             var package = await updates.DownloadAsync(new Progress<double>(progress => SendCommand("update-progress", new { progress })));
+            // The channel switch is done once the switched version is handed over; it stays pending until then.
+            channelSwitch = updates.AvailableIsChannelSwitch;
+            if (channelSwitch)
+            {
+                settings = settings with { UpdateChannelSwitchPending = false };
+                settings.Save();
+            }
             await updates.InstallAsync(package);
         }
         catch (Exception ex)
         {
+            if (channelSwitch)
+            {
+                settings = settings with { UpdateChannelSwitchPending = true };
+                settings.Save();
+            }
             NativeGStreamerPublisher.LogDiagnostic("Update install failed: " + ex.Message);
             SendCommand("update-status", new { state = "error", message = ex.Message, installed = updates.InstalledVersion });
             Notify("Harmony Share update failed", ex.Message);
@@ -51,9 +64,6 @@ public partial class ShareWindow
     private async void SwitchUpdateChannel()
     {
         await CheckForUpdates(true);
-        if (updates.LastOutcome == UpdateCheckOutcome.Failed) return;
-        settings = settings with { UpdateChannelSwitchPending = false };
-        settings.Save();
         if (updates.LastOutcome == UpdateCheckOutcome.Available) DownloadAndInstall();
     }
 
