@@ -216,7 +216,7 @@ public partial class ShareWindow
         connectPhoneItem.Visible = !string.IsNullOrEmpty(phoneSessionId);
     }
 
-    private void SendSettings() => SendCommand("settings", new
+    private void SendSettings() => SendCommand("settings-state", new
     {
         hotkey = settings.Hotkey, launchAtStartup = settings.LaunchAtStartup, silentDownload = settings.SilentDownload,
         updateChannel = settings.UpdateChannel, prefer60Fps = settings.Prefer60Fps, publicHotkey = settings.PublicHotkey,
