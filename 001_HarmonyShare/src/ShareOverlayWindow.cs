@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 
@@ -30,6 +29,8 @@ internal sealed class ShareOverlayWindow : Window
     private static extern bool IsWindowVisible(nint window);
     [DllImport("user32.dll")]
     private static extern bool IsIconic(nint window);
+    [DllImport("user32.dll")]
+    private static extern bool IsWindow(nint window);
     [DllImport("user32.dll")]
     private static extern bool EnumWindows(EnumWindowsProc callback, nint parameter);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -90,7 +91,14 @@ internal sealed class ShareOverlayWindow : Window
             typingMarks.Clear();
             return;
         }
-        if (displaySurface == "monitor")
+        // The client's own sources are "window:<handle>" and "screen:<index>" (capture-started); others go by label and size.
+        if (deviceId.StartsWith("window:") && long.TryParse(deviceId[7..], out var handle) && IsWindow((nint)handle)) target = (nint)handle;
+        else if (deviceId.StartsWith("screen:") && int.TryParse(deviceId[7..], out var index) && Forms.Screen.AllScreens.ElementAtOrDefault(index) is { } screen)
+        {
+            Cover(screen.Bounds.Left, screen.Bounds.Top, screen.Bounds.Width, screen.Bounds.Height);
+            return;
+        }
+        else if (displaySurface == "monitor")
         {
             // Labels of the native source list: "Primary display", "Display N" (N-th screen); else the size tells.
             var screens = Forms.Screen.AllScreens;
@@ -100,7 +108,7 @@ internal sealed class ShareOverlayWindow : Window
             Cover(chosen.Bounds.Left, chosen.Bounds.Top, chosen.Bounds.Width, chosen.Bounds.Height);
             return;
         }
-        if (displaySurface == "window" && label.Length > 0)
+        else if (displaySurface == "window" && label.Length > 0)
         {
             var process = (uint)Environment.ProcessId;
             var title = new StringBuilder(512);
@@ -113,12 +121,12 @@ internal sealed class ShareOverlayWindow : Window
                 target = window;
                 return false;
             }, 0);
-            if (target != 0)
-            {
-                Follow();
-                follow.Start();
-                return;
-            }
+        }
+        if (target != 0)
+        {
+            Follow();
+            follow.Start();
+            return;
         }
         Hide();
     }
@@ -141,7 +149,6 @@ internal sealed class ShareOverlayWindow : Window
     public void HideCursor(string username)
     {
         if (cursors.Remove(username, out var pointer)) canvas.Children.Remove(pointer);
-        UpdateTyping(username, "", false, 0, 0);
     }
 
     public void UpdateChat(string username, string color, string text, bool typing, double x, double y, bool fixedPosition)
@@ -158,10 +165,6 @@ internal sealed class ShareOverlayWindow : Window
             canvas.Children.Add(bubble);
             Place(bubble, x, y, 14, 42);
         }
-        var fade = new DoubleAnimation(1, 0, Motion.ExitDuration) { BeginTime = TimeSpan.FromSeconds(6) };
-        fade.Completed += (_, _) => { if (bubble.Tag == fade && bubbles.GetValueOrDefault(username) == bubble) ClearChat(username); };
-        bubble.Tag = fade;
-        bubble.BeginAnimation(OpacityProperty, fade);
     }
 
     public void UpdateTyping(string username, string color, bool active, double x, double y)
