@@ -1,6 +1,8 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace Harmony.Share;
@@ -10,6 +12,9 @@ namespace Harmony.Share;
 /// </summary>
 internal sealed class HostChatWindow : Window
 {
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowDisplayAffinity(nint window, uint affinity);
+
     private bool ending;
 
     public HostChatWindow(Action<string> send)
@@ -30,7 +35,8 @@ internal sealed class HostChatWindow : Window
             Child = new StackPanel { Children = { new TextBlock { Text = "Message your viewers", Foreground = new SolidColorBrush(Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF)), Margin = new Thickness(0, 0, 0, 6) }, box } },
         };
         Content = surface;
-        new FrostedGlass(this, surface, _ => { });
+        new FrostedGlass(this, surface, _ => { }, () => 0x11);
+        SourceInitialized += (_, _) => SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, 0x11); // left out of the stream, glass or not
         var area = SystemParameters.WorkArea;
         Left = area.Left + (area.Width - Width) / 2;
         SizeChanged += (_, _) => Top = area.Bottom - ActualHeight - 24;
