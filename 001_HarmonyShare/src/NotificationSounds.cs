@@ -2,7 +2,7 @@ using System.Windows.Media;
 
 namespace Harmony.Desktop;
 
-// The page's notification sounds: Assets\sounds\<action>.wav, played on the UI thread.
+// The page's notification sounds: Assets\sounds\<action>.wav, else notification.wav, played on the UI thread.
 internal static class NotificationSounds
 {
     private static readonly Dictionary<string, MediaPlayer> Players = [];
@@ -18,7 +18,9 @@ internal static class NotificationSounds
     public static void Play(string action)
     {
         if (!enabled || action.Length is 0 or > 40 || !action.All(c => c is >= 'a' and <= 'z' or '-')) return;
-        var path = Path.Combine(AppContext.BaseDirectory, "Assets", "sounds", action + ".wav");
+        var sounds = Path.Combine(AppContext.BaseDirectory, "Assets", "sounds");
+        var path = Path.Combine(sounds, action + ".wav");
+        if (!File.Exists(path)) path = Path.Combine(sounds, "notification.wav");
         if (!File.Exists(path)) return;
         if (!Players.TryGetValue(action, out var player))
         {
