@@ -44,7 +44,7 @@ internal sealed class AndroidUsbMirror
             if ((mirror = phones[serial] = Open(serial)) is null) return null;
         }
         // scrcpy shows its window once the phone's video arrives.
-        for (var attempt = 0; attempt < 40 && !mirror.HasExited; attempt++)
+        for (var attempt = 0; attempt < 40 && phones.GetValueOrDefault(serial) == mirror && !mirror.HasExited; attempt++)
         {
             mirror.Refresh();
             if (mirror.MainWindowHandle is var window and not 0 && GetWindowRect(window, out var rect))

@@ -215,7 +215,7 @@ public sealed class FrostedGlass {
     var width = Math.Max(1, screenWidth / scale);
     var height = Math.Max(1, screenHeight / scale);
     var bytes = GlassBackdrop.BufferBytes(width, height);
-    if (bytes != bufferBytes) {
+    if (bytes != bufferBytes || bitmap?.PixelWidth != width) {
       if (buffer != IntPtr.Zero) {
         Marshal.FreeHGlobal(buffer);
       }

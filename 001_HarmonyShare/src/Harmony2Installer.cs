@@ -338,7 +338,7 @@ public sealed partial class Harmony2Installer
     private static void Launch()
     {
         var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(InstallRoot, Executable))
-        { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(InstallRoot)! };
+        { UseShellExecute = true, WorkingDirectory = InstallRoot };
         System.Diagnostics.Process.Start(psi)?.Dispose();
     }
 

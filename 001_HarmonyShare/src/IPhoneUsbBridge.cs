@@ -47,6 +47,7 @@ internal sealed class IPhoneUsbBridge(Func<HashSet<string>>? enumerate = null)
                 return;
             }
             helper?.Dispose();
+            helper = null;
             var info = new ProcessStartInfo(path)
             {
                 UseShellExecute = false,

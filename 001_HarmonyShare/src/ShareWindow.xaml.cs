@@ -45,7 +45,9 @@ public partial class ShareWindow
                     paused = ReadBool(root, "paused");
                     transferring = ReadBool(root, "transferring");
                     trayIcon.Text = sharing ? (paused ? "Harmony Share — paused" : "Harmony Share — sharing") : preparing ? "Harmony Share — preparing" : transferring ? "Harmony Share — transferring" : "Harmony Share — ready";
-                    trayIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? trayIcon.Icon;
+                    var replacedIcon = trayIcon.Icon;
+                    trayIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? replacedIcon;
+                    if (trayIcon.Icon != replacedIcon) replacedIcon?.Dispose();
                     RefreshMenuState();
                     if (!sharing && !preparing) streamStatus.HideStatus();
                     break;

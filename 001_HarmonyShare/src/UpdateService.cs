@@ -87,7 +87,7 @@ public sealed partial class UpdateService(Uri serverUri, Func<bool> isBusy)
             File.Delete(partial);
             return await DownloadAsync(progress);
         }
-        if (existing > 0 && response.StatusCode != System.Net.HttpStatusCode.PartialContent)
+        if (existing > 0 && response.IsSuccessStatusCode && response.StatusCode != System.Net.HttpStatusCode.PartialContent)
         {
             File.Delete(partial);
             existing = 0;

@@ -89,18 +89,23 @@ public sealed class IPhoneUsbBridgeTests : IDisposable
         Assert.Equal(2, await Starts(bridge, 2));
     }
 
+    // The first companion has ended when the next one fails to start; the retry 30 s later starts it.
     [Fact]
     public async Task CompanionThatCannotStartIsReportedAndRetriedLater()
     {
         Companion();
         var path = Path.Combine(Folder, "iPhoneMirror.exe");
-        File.SetUnixFileMode(path, UnixFileMode.UserRead);
         var bridge = Bridge();
+        Assert.Equal(1, await Starts(bridge, 1));
+        phones = [.. phones, "USB\\VID_05AC&PID_12A8\\00008110"];
+        File.SetUnixFileMode(path, UnixFileMode.UserRead);
         await Poll(bridge);
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserExecute);
 
-        Assert.Equal(0, await Starts(bridge, 0));
-        Assert.Equal(["iPhone connection"], notices);
+        Assert.Equal(1, await Starts(bridge, 1));
+        Assert.Equal(["iPhone connected", "iPhone connection"], notices);
+        await Task.Delay(30_000);
+        Assert.Equal(2, await Starts(bridge, 2));
     }
 
     [Theory]
