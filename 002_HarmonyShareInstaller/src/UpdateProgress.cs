@@ -11,6 +11,7 @@ internal sealed class UpdateProgress : IDisposable
     private Form? form;
     private Label? status;
     private Thread? thread;
+    private volatile bool closing;
     private readonly ManualResetEventSlim ready = new();
 
     private UpdateProgress() { }
@@ -83,7 +84,13 @@ internal sealed class UpdateProgress : IDisposable
         try
         {
             form = CreateForm(version, out status);
-            form.Shown += (_, _) => ready.Set();
+            form.Shown += (_, _) =>
+            {
+                ready.Set();
+                // Dispose came before the window had a handle to close.
+                if (closing)
+                    form?.Close();
+            };
             Application.Run(form);
         }
         catch (Exception error) when (
@@ -108,6 +115,7 @@ internal sealed class UpdateProgress : IDisposable
 
     public void Dispose()
     {
+        closing = true;
         OnWindow(() => form?.Close());
         thread?.Join(TimeSpan.FromSeconds(1));
     }
