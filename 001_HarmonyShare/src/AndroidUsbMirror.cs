@@ -57,7 +57,7 @@ internal sealed class AndroidUsbMirror
 
     internal static IReadOnlyList<string> ParseDevices(string adbDevicesOutput) =>
         adbDevicesOutput.Split('\n')
-            .Select(line => line.Split((char[])['\t', ' ', '\r'], StringSplitOptions.RemoveEmptyEntries))
+            .Select(line => line.Split(['\t', ' ', '\r'], StringSplitOptions.RemoveEmptyEntries))
             .Where(parts => parts.Length >= 2 && parts[1] == "device")
             .Select(parts => parts[0])
             .ToList();

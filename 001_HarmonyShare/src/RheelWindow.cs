@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.Marshalling;
 using System.Diagnostics;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
@@ -8,7 +7,6 @@ using Screen = System.Windows.Forms.Screen;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Media;
 
 namespace Harmony.Share;
 

@@ -1,28 +1,11 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using System.Windows.Interop;
-using System.Windows.Input;
-using System.Windows.Media.Effects;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using Harmony.Desktop;
-using MessageBox = System.Windows.MessageBox;
-using DrawingPoint = System.Drawing.Point;
-using DrawingSize = System.Drawing.Size;
 
 namespace Harmony.Share;
 

@@ -1,17 +1,6 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Runtime.CompilerServices;
-using Microsoft.Web.WebView2.Core;
 using Forms = System.Windows.Forms;
 using Wpf = System.Windows;
-using Wpi = System.Windows.Interop;
-using Media = System.Windows.Media;
 
 namespace Harmony.Share;
 

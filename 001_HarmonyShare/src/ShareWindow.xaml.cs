@@ -1,12 +1,5 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Interop;
 using Harmony.Desktop;
 
 namespace Harmony.Share;

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Harmony.Share;
 
 public sealed record StreamViewerStatus(

@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-using System.Windows;
-
 namespace Harmony.Share;
 
 /// <summary>Outcome of a bundle-update check.</summary>

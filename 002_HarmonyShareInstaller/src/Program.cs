@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Drawing;
 using System.IO.Compression;
 using System.Reflection;
 using Microsoft.Win32;
