@@ -265,12 +265,12 @@ public sealed class FrostedGlass {
       return null;
     }
     //Starting point on the outline, measured as Perimeter measures it.
-    var period = (4 * width + 3 * height) / (4 * (width + height));
+    var start = (4 * width + 3 * height) / (4 * (width + height));
     //Eased travel once around the outline.
     var spin = (1 - Math.Cos(Math.PI * elapsed)) / 2;
     //Fades in over the first 12 percent of the time and out over the last 30.
     var fade = SmoothStep(0, 0.12, elapsed) * (1 - SmoothStep(0.7, 1, elapsed));
-    return (r, g, b, fade * intensity, SystemParameters.ClientAreaAnimation ? (period + spin) % 1 : -1);
+    return (r, g, b, fade * intensity, SystemParameters.ClientAreaAnimation ? (start + spin) % 1 : -1);
   }
 
   private static void Compose(
@@ -287,12 +287,12 @@ public sealed class FrostedGlass {
         var pointX = x + 0.5;
         var pointY = y + 0.5;
         var inside = 0.0;
-        var height3D = 4.0;
+        var edgeDistance = 4.0;
         var arrivalX = 0.0;
         var arrivalY = 0.0;
-        var lipNorthWest = 0.0;
-        var lipNorthWestTotal = 0.0;
-        var lipSouthEast = 0.0;
+        var refractY = 0.0;
+        var outerCoverage = 0.0;
+        var refractX = 0.0;
         var depth = 0.0;
         var level = 0;
         for (var i = 0; i < shapes.Count; i++) {
@@ -308,21 +308,21 @@ public sealed class FrostedGlass {
           var bevel = Math.Max(Math.Min(shape.Radius * 0.85, 26 / screenPerPixel), 3);
           var rim = Math.Clamp(-distance / bevel, 0, 1);
           var lift = (1 - rim) * (1 - rim) * bevel * (shape.Depth > 0 ? Saturation : 0.3);
-          lipSouthEast += (-outwardX * lift - lipSouthEast) * coverage;
-          lipNorthWest += (-outwardY * lift - lipNorthWest) * coverage;
+          refractX += (-outwardX * lift - refractX) * coverage;
+          refractY += (-outwardY * lift - refractY) * coverage;
           inside += (1 - rim - inside) * coverage;
-          height3D += (-distance - height3D) * coverage;
+          edgeDistance += (-distance - edgeDistance) * coverage;
           arrivalX += (outwardX - arrivalX) * coverage;
           arrivalY += (outwardY - arrivalY) * coverage;
           depth += ((shape.Depth > 0 ? 1 - rim : 0) - depth) * coverage;
-          lipNorthWestTotal = Math.Max(lipNorthWestTotal, coverage);
+          outerCoverage = Math.Max(outerCoverage, coverage);
           if (coverage > 0.5) {
             level = shape.Depth;
           }
         }
         //The fog at the refracted point.
-        var slideX = (int)(pointX + lipSouthEast);
-        var slideY = (int)(pointY + lipNorthWest);
+        var slideX = (int)(pointX + refractX);
+        var slideY = (int)(pointY + refractY);
         var source = (Math.Clamp(slideY, 0, height - 1) * width + Math.Clamp(slideX, 0, width - 1)) * 4;
         var blue = (double)frost[source];
         var green = (double)frost[source + 1];
@@ -342,14 +342,14 @@ public sealed class FrostedGlass {
 
         //Rim light: the bevel facing the light brightens most, the opposite one a little,
         //plus a thin line just inside the outer edge. Nested glass gets a third of it.
-        var height2 = SmoothStep(0, 1, inside);
+        var insideEased = SmoothStep(0, 1, inside);
         var lipGate = level > 0 ? 0.35 : 1;
         var lipLit = Math.Max(arrivalX * Light.X + arrivalY * Light.Y, 0);
-        var vertical = Math.Max(-(arrivalX * Light.X + arrivalY * Light.Y), 0);
+        var opposite = Math.Max(-(arrivalX * Light.X + arrivalY * Light.Y), 0);
         var highlightDelta = ((Math.Pow(lipLit, 1.5) * 0.12
-            + vertical * vertical * 0.04)
-            * height2 * height2 * height2 * 255
-            + (1 - SmoothStep(0, lipDepth, height3D)) * 0.12 * 255 * lipNorthWestTotal)
+            + opposite * opposite * 0.04)
+            * insideEased * insideEased * insideEased * 255
+            + (1 - SmoothStep(0, lipDepth, edgeDistance)) * 0.12 * 255 * outerCoverage)
             * lipGate;
         red += highlightDelta;
         green += highlightDelta;
@@ -366,7 +366,7 @@ public sealed class FrostedGlass {
           var arrival = phase < 0 ? 1 : Math.Exp(-Math.Pow(wrapped / (wrapped > 0 ? 0.05 : 0.15), 2));
           var steady = (1 - SmoothStep(0, lipDepth * 1.4, outside)) * 0.9
               + Math.Exp(-outside * screenPerPixel / 12) * 0.5;
-          var landing = arrival * intensity * (steady + SmoothStep(0, 1, depth) * depth * 0.06) * lipNorthWestTotal;
+          var landing = arrival * intensity * (steady + SmoothStep(0, 1, depth) * depth * 0.06) * outerCoverage;
           var mix = Math.Min(landing, 1) * 0.5;
           red += (signalR - red) * mix;
           green += (signalG - green) * mix;
