@@ -361,8 +361,6 @@ public sealed class RheelWindow : Window
         if (glass) ShapePlate(baseStep);
     }
 
-    private const int BranchSamples = 60;
-
     // Traces the plate outline and the selection marker as vector Paths.
     private void ShapePlate(int selectedSlot)
     {
@@ -473,7 +471,6 @@ public sealed class RheelWindow : Window
         translateTransform.X = animate ? -Math.Sin(angle) * inset + Math.Cos(angle) * passage.Tangent : 0;
         translateTransform.Y = animate ? Math.Cos(angle) * inset + Math.Sin(angle) * passage.Tangent + passage.Vertical : 0;
         if (card.Opacity <= 0) return;
-        bool cardSelectedFinal = cardSelected;
         int replyIndex = selection.ReplyAtPage(page, slot);
         System.Windows.Controls.Border label = (System.Windows.Controls.Border)card.Child;
         Grid contentGrid = (Grid)label.Child;
@@ -489,26 +486,26 @@ public sealed class RheelWindow : Window
         string numberText = $"{replyIndex + 1:00}";
         if (number.Text != numberText) number.Text = numberText;
         int depthBucket = Math.Clamp((int)Math.Round(Math.Max(depth.Layer, incoming ? 25 : 0) / 5.0), 0, DepthBackgrounds.Length - 1);
-        if (Equals(card.Tag, (replyIndex, cardSelectedFinal, depthBucket, glass))) return;
-        card.Tag = (replyIndex, cardSelectedFinal, depthBucket, glass);
-        reply.Foreground = cardSelectedFinal ? SelectedText : glass ? GlassTexts[depthBucket] : DepthTexts[depthBucket];
-        number.Foreground = cardSelectedFinal ? SelectedNumber : glass ? GlassNumberText : NumberText;
+        if (Equals(card.Tag, (replyIndex, cardSelected, depthBucket, glass))) return;
+        card.Tag = (replyIndex, cardSelected, depthBucket, glass);
+        reply.Foreground = cardSelected ? SelectedText : glass ? GlassTexts[depthBucket] : DepthTexts[depthBucket];
+        number.Foreground = cardSelected ? SelectedNumber : glass ? GlassNumberText : NumberText;
         if (glass)
         {
             // Blurred desktop under each card, then the selection tint: light for the slot the
             // cursor chose, frosted-dark for every other card. Regenerated per tag change - the
             // backdrop position moves per slot.
             card.Background = FrostFor(Canvas.GetLeft(card), Canvas.GetTop(card), card.Width, card.Height);
-            label.Background = cardSelectedFinal ? GlassSelectedBackground : GlassDepthTints[depthBucket];
-            card.BorderBrush = cardSelectedFinal ? SelectedBorder : GlassRims[depthBucket];
-            card.Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Colors.Black, Direction = 270, ShadowDepth = cardSelectedFinal ? 6 : 1 + 4 * depthBucket / 20.0, BlurRadius = cardSelectedFinal ? 18 : 6 + 10 * depthBucket / 20.0, Opacity = cardSelectedFinal ? 0.7 : 0.35 + 0.3 * depthBucket / 20.0 };
+            label.Background = cardSelected ? GlassSelectedBackground : GlassDepthTints[depthBucket];
+            card.BorderBrush = cardSelected ? SelectedBorder : GlassRims[depthBucket];
+            card.Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Colors.Black, Direction = 270, ShadowDepth = cardSelected ? 6 : 1 + 4 * depthBucket / 20.0, BlurRadius = cardSelected ? 18 : 6 + 10 * depthBucket / 20.0, Opacity = cardSelected ? 0.7 : 0.35 + 0.3 * depthBucket / 20.0 };
         }
         else
         {
             label.Background = null;
             card.Effect = null;
-            card.Background = cardSelectedFinal ? SelectedBackground : DepthBackgrounds[depthBucket];
-            card.BorderBrush = cardSelectedFinal ? SelectedBorder : DepthBorders[depthBucket];
+            card.Background = cardSelected ? SelectedBackground : DepthBackgrounds[depthBucket];
+            card.BorderBrush = cardSelected ? SelectedBorder : DepthBorders[depthBucket];
         }
     }
 

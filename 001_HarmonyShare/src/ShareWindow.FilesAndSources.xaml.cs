@@ -164,8 +164,7 @@ public partial class ShareWindow
                 emptyFile = save.FileName;
             }
 
-            var permission = CoreWebView2FileSystemHandlePermission.ReadWrite;
-            var handle = Browser.CoreWebView2.Environment.CreateWebFileSystemFileHandle(save.FileName, permission);
+            var handle = Browser.CoreWebView2.Environment.CreateWebFileSystemFileHandle(save.FileName, CoreWebView2FileSystemHandlePermission.ReadWrite);
             pickedSaveTargets[id] = (save.FileName, emptyFile is not null);
             Browser.CoreWebView2.PostWebMessageAsJson(
                 JsonSerializer.Serialize(new { type = "file-save-target", payload = new { id, status = "ready" } }),
@@ -282,8 +281,7 @@ public partial class ShareWindow
                 if (handle == IntPtr.Zero || handle == panelHandle || !IsWindowVisible(handle) || GetWindowTextLength(handle) == 0) return true;
                 GetWindowThreadProcessId(handle, out var ownerId);
                 if (ownerId == 0 || ownerId == (uint)Environment.ProcessId || GetWindow(handle, GwOwner) != IntPtr.Zero) return true;
-                var cloaked = 0;
-                if (DwmGetWindowAttribute(handle, DwmWaCloaked, out cloaked, sizeof(int)) == 0 && cloaked != 0) return true;
+                if (DwmGetWindowAttribute(handle, DwmWaCloaked, out var cloaked, sizeof(int)) == 0 && cloaked != 0) return true;
                 var window = InspectWindow(handle);
                 if (string.IsNullOrWhiteSpace(window.Title) || window.Title is "Program Manager" or "Windows Input Experience") return true;
                 if (!GetWindowRect(handle, out var rect) || rect.Width < 120 || rect.Height < 80) return true;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 /// </summary>
 public partial class TransferToastWindow : Window
 {
-    private readonly Action open;
     private readonly FrostedGlass frostedGlass;
     private readonly DispatcherTimer finishTimer = new()
     {
@@ -27,7 +26,6 @@ public partial class TransferToastWindow : Window
     {
         InitializeComponent();
         frostedGlass = new FrostedGlass(this, ToastSurface, _ => { });
-        this.open = open;
 
         Loaded += (_, _) =>
         {

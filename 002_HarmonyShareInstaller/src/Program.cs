@@ -86,8 +86,8 @@ internal static partial class Program
             {
                 ZipFile.ExtractToDirectory(payload, temporary, true);
             }
-            var gstreamerRegistry = Path.Combine(temporary, "gstreamer", "1.0", "msvc_x86_64", "bin", "gst-launch-1.0.exe");
-            if (!File.Exists(Path.Combine(temporary, "Harmony.Share.exe")) || !File.Exists(Path.Combine(temporary, "Assets", "update-public-key.pem")) || !File.Exists(Path.Combine(temporary, "Assets", "apply-update.ps1")) || !File.Exists(Path.Combine(temporary, "webview2-runtime", "msedgewebview2.exe")) || !File.Exists(gstreamerRegistry))
+            var gstreamerLauncher = Path.Combine(temporary, "gstreamer", "1.0", "msvc_x86_64", "bin", "gst-launch-1.0.exe");
+            if (!File.Exists(Path.Combine(temporary, "Harmony.Share.exe")) || !File.Exists(Path.Combine(temporary, "Assets", "update-public-key.pem")) || !File.Exists(Path.Combine(temporary, "Assets", "apply-update.ps1")) || !File.Exists(Path.Combine(temporary, "webview2-runtime", "msedgewebview2.exe")) || !File.Exists(gstreamerLauncher))
             {
                 throw new InvalidDataException("The embedded Harmony Share payload is incomplete.");
             }
@@ -482,9 +482,8 @@ internal static partial class Program
     {
         Directory.CreateDirectory(Path.GetDirectoryName(shortcutPath)!);
         var shellType = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("Windows shortcut support is unavailable.");
-        var shell = Activator.CreateInstance(shellType)!;
-        dynamic dynamicShell = shell;
-        dynamic shortcut = dynamicShell.CreateShortcut(shortcutPath);
+        dynamic shell = Activator.CreateInstance(shellType)!;
+        dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = targetPath;
         shortcut.Arguments = arguments;
         shortcut.WorkingDirectory = Path.GetDirectoryName(targetPath)!;
