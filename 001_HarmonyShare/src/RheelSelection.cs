@@ -119,9 +119,9 @@ public sealed class RheelSelection
         {
             var u = Math.Clamp((distance + window) / (2 * window), 0, 1);
             var progress = u * u * (3 - 2 * u);
-            var base_ = (int)Math.Floor(nearest);
-            var outgoing = PageAtStep(base_, slot);
-            var incoming = PageAtStep(base_ + 1, slot);
+            var baseStep = (int)Math.Floor(nearest);
+            var outgoing = PageAtStep(baseStep, slot);
+            var incoming = PageAtStep(baseStep + 1, slot);
             if (outgoing != incoming) return (outgoing, incoming, progress);
         }
         var page = PageAtStep((int)Math.Floor(centred + .5), slot);
