@@ -313,7 +313,7 @@ public partial class ShareWindow : Window
 
     private Task InstallHarmony2(bool update)
     {
-        if (settings.UpdateChannel != "dev")
+        if (settings.UpdateChannel != ShareSettings.DevChannel)
         {
             SendCommand("harmony2-status", new { state = "error", message = "Harmony 2 Alpha is available on the Dev channel." });
             return Task.CompletedTask;
@@ -326,7 +326,7 @@ public partial class ShareWindow : Window
 
     private async Task CheckHarmony2Update(bool force = false)
     {
-        if (settings.UpdateChannel != "dev" || !Harmony2Installer.IsInstalled) return;
+        if (settings.UpdateChannel != ShareSettings.DevChannel || !Harmony2Installer.IsInstalled) return;
         if (!force && DateTime.UtcNow - harmony2CheckedAt < TimeSpan.FromMinutes(1)) return;
         harmony2CheckedAt = DateTime.UtcNow;
         harmony2Installer ??= new Harmony2Installer(App.ServerUri);

@@ -32,7 +32,7 @@ public sealed partial class UpdateService(Uri serverUri, Func<bool> isBusy)
                 throw new InvalidDataException("The update manifest is incomplete.");
             if (!VerifyManifest(manifest, channel))
                 throw new CryptographicException("The update manifest signature is invalid.");
-            var channelChange = allowChannelDowngrade && channel == "stable";
+            var channelChange = allowChannelDowngrade && channel == ShareSettings.StableChannel;
             if (remote <= local && !channelChange)
             {
                 LastOutcome = UpdateCheckOutcome.UpToDate;
@@ -60,7 +60,7 @@ public sealed partial class UpdateService(Uri serverUri, Func<bool> isBusy)
     {
         var update = Available ?? throw new InvalidOperationException("No verified update is available.");
         var package = selectedPackage ?? new UpdatePackage(update.Url, update.Sha256, false);
-        var version = update.Channel == "stable" ? update.Version : update.Channel + "-" + update.Version;
+        var version = update.Channel == ShareSettings.StableChannel ? update.Version : update.Channel + "-" + update.Version;
         var folder = Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Harmony", "Share", "Updates", version]);
         Directory.CreateDirectory(folder);
         PruneOldUpdates(Path.GetDirectoryName(folder)!, folder);
